@@ -106,7 +106,7 @@ public partial class MainWindow : System.Windows.Window {
         // The window may have closed while the check was awaited.
         if (Dispatcher.HasShutdownStarted || !IsLoaded)
             return false;
-        if (check.Need != TermsNeed.Reconsent)
+        if (check.Need != TermsNeed.MustAgree)
             return true;
         try {
             var win = new Views.TermsWindow(_terms, check) { Owner = this };

@@ -15,16 +15,16 @@ public partial class GuidePage : System.Windows.Controls.UserControl {
         Root.Children.Add(Ui.Text("対処方法", 22, bold: true));
         Root.Children.Add(Ui.Text(
             "以下は手順案内です。設定変更はご自身で行ってください（このソフトウェアは自動で修復しません）。",
-            15, fg: Ui.Muted));
+            15, color: Ui.Muted));
 
         // 判定不明の項目は最後に並べる（それ以外は結果の順のまま）
         var actionable = (vm.View?.Checks ?? System.Linq.Enumerable.Empty<CheckView>())
-            .Where(c => c.Signal is Signal.B1 or Signal.BrowserNotOk or Signal.Unknown)
+            .Where(c => c.Signal is Signal.Caution or Signal.Danger or Signal.Unknown)
             .OrderBy(c => c.Signal == Signal.Unknown ? 1 : 0)
             .ToList();
 
         if (actionable.Count == 0) {
-            Root.Children.Add(Ui.Card(urgent: true, children: new UIElement[] {
+            Root.Children.Add(Ui.Card(null, true, new UIElement[] {
                 Ui.Text("対処項目はありません。", 16, margin: new Thickness(0)),
             }));
             return;
@@ -33,13 +33,13 @@ public partial class GuidePage : System.Windows.Controls.UserControl {
         foreach (var c in actionable) {
             var lines = new List<UIElement>
             {
-                Ui.Text(c.Title, 16, bold: true, fg: Ui.Dark, margin: new Thickness(0, 6, 0, 6)),
+                Ui.Text(c.Title, 16, bold: true, color: Ui.Dark, margin: new Thickness(0, 6, 0, 6)),
             };
             if (!string.IsNullOrWhiteSpace(c.Summary))
                 lines.Add(Ui.Text($"対象: {c.Summary}", 15, margin: new Thickness(0, 0, 0, 6)));
 
             if (c.Actions.Count == 0)
-                lines.Add(Ui.Text("この項目の対処方法は登録されていません。", 15, fg: Ui.Muted));
+                lines.Add(Ui.Text("この項目の対処方法は登録されていません。", 15, color: Ui.Muted));
 
             var i = 1;
             foreach (var a in c.Actions) {
@@ -51,9 +51,9 @@ public partial class GuidePage : System.Windows.Controls.UserControl {
 
             // The badge is placed first, ahead of the title.
             lines.Insert(0, Ui.Badge(c.Signal));
-            // Only BrowserNotOk cards are marked urgent, while the empty-result card above is
+            // Only Danger cards are marked urgent, while the empty-result card above is
             // always urgent.
-            Root.Children.Add(Ui.Card(children: lines.ToArray(), urgent: c.Signal == Signal.BrowserNotOk));
+            Root.Children.Add(Ui.Card(null, c.Signal == Signal.Danger, lines.ToArray()));
         }
     }
 }

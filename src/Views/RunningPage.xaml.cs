@@ -131,10 +131,10 @@ public partial class RunningPage : UserControl
         var backNet = Ui.Secondary("ネットワーク選択に戻る");
         backNet.Padding = new Thickness(14, 6, 14, 6);
         backNet.Margin = new Thickness(0, 0, 8, 0);
-        backNet.Click += (_, _) => _vm.GoTo(WizardStep.Network);
+        backNet.Click += (_, _) => _vm.GoTo(WizardStep.Target);
         var backSel = Ui.Secondary("検査選択に戻る");
         backSel.Padding = new Thickness(14, 6, 14, 6);
-        backSel.Click += (_, _) => _vm.GoTo(WizardStep.Selection);
+        backSel.Click += (_, _) => _vm.GoTo(WizardStep.Select);
         backStack.Children.Add(backNet);
         backStack.Children.Add(backSel);
         _fail.Children.Add(backStack);

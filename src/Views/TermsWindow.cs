@@ -53,9 +53,9 @@ public partial class TermsWindow : Window
     public TermsWindow(TermsGate gate, TermsCheck? initial = null)
     {
         _gate = gate;
-        _body = Ui.Text("", size: 15, color: Ui.Muted, padding: new Thickness(0, 0, 0, 12));
-        _versionText = Ui.Text("", size: 13, color: Ui.Muted, padding: new Thickness(0, 6, 0, 8));
-        _noticeText = Ui.Text("", size: 14, color: Ui.Muted, padding: new Thickness(0, 0, 0, 8));
+        _body = Ui.Text("", size: 15, color: Ui.Muted, margin: new Thickness(0, 0, 0, 12));
+        _versionText = Ui.Text("", size: 13, color: Ui.Muted, margin: new Thickness(0, 6, 0, 8));
+        _noticeText = Ui.Text("", size: 14, color: Ui.Muted, margin: new Thickness(0, 0, 0, 8));
 
         InitializeComponent();
         BuildTree();

@@ -51,7 +51,7 @@ internal static class Ui
     /// The text goes through BreakSentences. DialogFrame, LinedList and NoticeInline put their text
     /// in TextBlocks as given, so it is not broken there.
     /// </summary>
-    public static TextBlock Text(string s, double size = 16, bool bold = false, Brush? fg = null,
+    public static TextBlock Text(string s, double size = 16, bool bold = false, Brush? color = null,
         Thickness? margin = null)
     {
         return new TextBlock
@@ -60,7 +60,7 @@ internal static class Ui
             FontSize = size,
             FontWeight = bold ? FontWeights.Bold : FontWeights.Normal,
             TextWrapping = TextWrapping.Wrap,
-            Foreground = fg ?? Brushes.Black,
+            Foreground = color ?? Brushes.Black,
             Margin = margin ?? new Thickness(0, 0, 0, 8),
         };
     }

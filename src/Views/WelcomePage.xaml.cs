@@ -73,7 +73,7 @@ public partial class WelcomePage : UserControl
             // column 2.
             cols.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(18) });
             cols.ColumnDefinitions.Add(new ColumnDefinition());
-            var panel = new LicensePanel(_vm, wide: false);
+            var panel = new LicensePanel(_vm, gateOnly: false);
             cols.Children.Add(panel);
             Grid.SetColumn(catalogCard, 2);
             cols.Children.Add(catalogCard);
@@ -170,12 +170,12 @@ public partial class WelcomePage : UserControl
     }
 
     private string NoKeyMessage(int ed) =>
-        _vm.LicenseState.Kind != LicenseKind.Trial
+        _vm.LicenseState.Kind == LicenseKind.Trial
             ? LicenseMessages.CatalogTrial(ed)
             : LicenseMessages.CatalogTrialEnded(ed);
 
     /// <summary>
-    /// Saved only reaches here when ApplyUpdate returned false. The Graceful InvalidManifest arm
+    /// Saved only reaches here when ApplyUpdate returned false. The Version InvalidManifest arm
     /// must stay before the combined arm, or it is never chosen.
     /// </summary>
     private string MessageFor(FetchResult r)
@@ -186,10 +186,10 @@ public partial class WelcomePage : UserControl
             FetchDecision.Saved => LicenseMessages.CatalogSaveFailed(r.Edition),
             FetchDecision.AlreadyLatest => "定義ファイルは最新です。",
             FetchDecision.NoTrustKeys => NoKeyMessage(e),
-            FetchDecision.InvalidKey => _vm.LicenseState.Kind == LicenseKind.Revoked
+            FetchDecision.InvalidKey => _vm.LicenseState.Kind == LicenseKind.Unregistered
                 ? "このPCは登録解除済です。続けて使うには、ライセンスコードを再度入力してください。"
                 : NoKeyMessage(e),
-            FetchDecision.InvalidManifest when _vm.LicenseState.Kind == LicenseKind.Graceful
+            FetchDecision.InvalidManifest when _vm.LicenseState.Kind == LicenseKind.Version
                 => LicenseMessages.CatalogPreviousVersion(e),
             FetchDecision.InvalidManifest or FetchDecision.NotAllowed => LicenseMessages.CatalogNotAllowed(e),
             FetchDecision.RateLimited => "確認回数が上限に達しました。1時間以上経過してから、再度実行してください。",
