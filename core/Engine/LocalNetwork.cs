@@ -88,7 +88,8 @@ public sealed partial class LocalNetwork : INetwork
     {
         try
         {
-            using var p = Process.Start(new ProcessStartInfo("arp", "-a")
+            // net-tools の arp は -n がないと名前を DNS に問い合わせる（Windows の arp -a は問い合わせない）。
+            using var p = Process.Start(new ProcessStartInfo("arp", OperatingSystem.IsWindows() ? "-a" : "-an")
             {
                 RedirectStandardOutput = true,
                 UseShellExecute = false,
