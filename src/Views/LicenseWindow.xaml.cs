@@ -1,4 +1,4 @@
-using System.ComponentModel;
+using LicenseManager = Nwsc.Core.License.LicenseManager;
 using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
