@@ -12,4 +12,31 @@ public class CatalogTests
         Assert.Subset(c.CheckIdsFor("advanced").ToHashSet(), c.CheckIdsFor("standard").ToHashSet());
         Assert.Empty(c.CheckIdsFor("nope"));
     }
+
+    [Fact]
+    public void BuiltinChecksHaveActionsAndNameOnlyKnownVendors()
+    {
+        var c = CheckCatalog.Builtin();
+        var vendors = c.Vendors.Select(v => v.Id).Append("generic").ToHashSet();
+        foreach (var id in c.CheckIdsFor("advanced"))
+            Assert.NotEmpty(c.Find(id)!.Actions);
+        Assert.All(c.Checks.SelectMany(k => k.Actions), a => Assert.Contains(a.Vendor, vendors));
+        Assert.All(c.Firmware, g => Assert.Contains(g.Vendor, vendors));
+        Assert.Equal("バッファロー", VendorNames.Display("buffalo"));
+        Assert.Equal("acme", VendorNames.Display("acme"));
+    }
+
+    [Fact]
+    public void DiffReportsAddedChangedAndRemovedChecks()
+    {
+        static string Json(int edition, string checks) =>
+            $$"""{"edition":{{edition}},"app":2,"checks":[{{checks}}]}""";
+        const string A = """{"id":"a","title":"A","plain":"p","actions":[]}""";
+        const string B = """{"id":"b","title":"B","plain":"p","actions":[]}""";
+        const string B2 = """{"id":"b","title":"B","plain":"q","actions":[]}""";
+        const string C = """{"id":"c","title":"C","plain":"p","actions":[]}""";
+        var diff = CatalogDiff.Of(CheckCatalog.Parse(Json(1, A + "," + B)), CheckCatalog.Parse(Json(2, B2 + "," + C)));
+        Assert.Contains("1 → 2", diff.Headline());
+        Assert.Equal(new[] { "変更: B", "追加: C", "削除: A" }, diff.Lines());
+    }
 }
