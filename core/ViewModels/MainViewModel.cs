@@ -33,7 +33,7 @@ public sealed class MainViewModel
             return;
         }
         var server = Environment.GetEnvironmentVariable("NWSC_SERVER");
-        Probe = new ProbeClient(new Uri(string.IsNullOrEmpty(server) ? ProbeBase : server));
+        Probe = new ProbeClient(new Uri(string.IsNullOrEmpty(server) ? ProbeBase : server.TrimEnd('/') + "/"));
         Scan = new ScanService(new LocalNetwork(), Probe);
         // 保存先はライセンスと同じデータフォルダー。
         var data = Path.GetDirectoryName(license.CatalogPath)!;
