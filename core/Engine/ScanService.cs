@@ -151,7 +151,7 @@ public sealed partial class ScanService
     private static List<string> Subnet(AdapterChoice a)
     {
         var self = Number(a.IpAddress);
-        var prefix = Math.Clamp(a.PrefixLength, 24, 30);
+        var prefix = Math.Max(a.PrefixLength, 24);
         var mask = uint.MaxValue << (32 - prefix);
         var net = self & mask;
         var list = new List<string>();

@@ -123,6 +123,8 @@ public sealed class MainViewModel
     {
         ScanError = null;
         _scanDone = false;
+        // この診断の中断元。新しい診断に替わったら、この診断は何も書かない。
+        var cts = _cts = new CancellationTokenSource();
         try
         {
             // 実ネットワークの診断はライセンスの状態が許すときだけ。
@@ -136,22 +138,22 @@ public sealed class MainViewModel
                 ScanError = "調べるネットワークが選ばれていません。";
                 return;
             }
-            _cts?.Dispose();
-            _cts = new CancellationTokenSource();
             var ids = ScanService.StepCheckIds(CheckIdsFor(SelectedSet), Ipv6Consented);
             var result = await Scan.RunAsync(adapter, ids, Catalog, SelectedDeviceVendors,
-                EffectiveConsent, log, steps, _cts.Token);
+                EffectiveConsent, log, steps, cts.Token);
+            cts.Token.ThrowIfCancellationRequested();
+            if (_cts != cts) return;
             View = ReportView.From(result, Catalog, SelectedDeviceVendors);
             _scanDone = true;
             try { _reminderStore?.RecordScan(DateTimeOffset.Now); } catch (Exception) { }
         }
         catch (OperationCanceledException)
         {
-            ScanError = "検査を中断しました。";
+            if (_cts == cts) ScanError = "検査を中断しました。";
         }
         catch (Exception ex)
         {
-            ScanError = "検査中にエラーが発生しました: " + ex.Message;
+            if (_cts == cts) ScanError = "検査中にエラーが発生しました: " + ex.Message;
         }
         finally
         {

@@ -49,7 +49,7 @@ public partial class TargetPage : UserControl
             return;
         }
         // ネットワーク切替後は、古い選択候補を現在値にコピーしない。現在の妥当な候補だけを採る。
-        if (_vm.SelectedAdapter == null || !adapters.Any(a => a.Name == _vm.SelectedAdapter.Name))
+        if (_vm.SelectedAdapter == null || !adapters.Contains(_vm.SelectedAdapter))
         {
             // Prefers the first adapter with a gateway; adapters is non-empty here, so adapters[0]
             // exists.

@@ -35,6 +35,20 @@ public class ViewModelTests
     }
 
     [Fact]
+    public async Task AbandonedScanLeavesTheNextScansSuccess()
+    {
+        var vm = new MainViewModel(null);
+        vm.SelectedAdapter = vm.Scan.ListAdapters()[0];
+        vm.GoTo(WizardStep.Run);
+        var first = vm.RunScanAsync(new Progress<string>(), new Progress<ScanStep>());
+        vm.ResetScan();
+        await vm.RunScanAsync(new Progress<string>(), new Progress<ScanStep>());
+        await first;
+        Assert.Null(vm.ScanError);
+        Assert.True(vm.CanGoNext);
+    }
+
+    [Fact]
     public void WizardWaitsForAdapterAndAdvancedConsent()
     {
         var vm = new MainViewModel(null);
