@@ -65,7 +65,8 @@ public sealed class LicenseManager
             var reg = Read<Registration>("license.json");
             if (reg is not null && reg.Major == _major)
             {
-                var left = DaysUntil(reg.LastCheck.AddDays(CheckDays), now);
+                // 最後の確認が今より後なら、確認の期限は過ぎたものとする。
+                var left = reg.LastCheck > now ? 0 : DaysUntil(reg.LastCheck.AddDays(CheckDays), now);
                 var kind = reg.Unregistered ? LicenseKind.Unregistered
                     : left > 0 ? LicenseKind.Registered : LicenseKind.OfflineExpired;
                 var registered = kind == LicenseKind.Registered;
@@ -250,12 +251,15 @@ public sealed class LicenseManager
     /// <summary>この版の登録（旧版の登録は含まない）。</summary>
     private Registration? Current() => Read<Registration>("license.json") is { } r && r.Major == _major ? r : null;
 
-    /// <summary>お試しの開始。初めてのときは今を記録する。ファイルが壊れていれば期間は終わったものとする。</summary>
+    /// <summary>
+    /// お試しの開始。初めてのときは今を記録する。ファイルが壊れている・開始が今より後・記録できないときは
+    /// 期間は終わったものとする。
+    /// </summary>
     private DateTimeOffset TrialStart(DateTimeOffset now)
     {
         if (File.Exists(Path.Combine(_dir, "trial.json")))
-            return Read<Trial>("trial.json")?.Start ?? DateTimeOffset.MinValue;
-        try { Write("trial.json", new Trial(now)); } catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
+            return Read<Trial>("trial.json")?.Start is { } start && start <= now ? start : DateTimeOffset.MinValue;
+        try { Write("trial.json", new Trial(now)); } catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return DateTimeOffset.MinValue; }
         return now;
     }
 

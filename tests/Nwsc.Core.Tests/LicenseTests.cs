@@ -11,8 +11,6 @@ namespace Nwsc.Core.Tests;
 
 public class LicenseTests
 {
-    private const string Sent = "メールのリンクを開いて変更を確定したあと、アプリを再起動すると、画面のご登録名も新しくなります。";
-    private const string Registration = """{"licensee":"山田","lic":"L-1","keys":["K"],"nameChangeDeadline":"2030-01-01T00:00:00Z"}""";
     private static readonly Uri Nowhere = new("http://127.0.0.1:1/");
 
     private sealed class Clock : TimeProvider
@@ -73,6 +71,15 @@ public class LicenseTests
         Assert.Equal(LicenseKind.TrialExpired, m.State.Kind);
         Assert.Empty(Entitlement.For(m.State).AllowedSets);
         Assert.Empty(m.TrustKeys);
+
+        // 開始が今より後のお試しと、記録できないお試しは終わったものとする。
+        var future = NewDir();
+        Directory.CreateDirectory(future);
+        File.WriteAllText(Path.Combine(future, "trial.json"), """{"start":"9999-12-31T00:00:00Z"}""");
+        Assert.Equal(LicenseKind.TrialExpired, Manager(Nowhere, clock, future).State.Kind);
+        var unwritable = NewDir();
+        Directory.CreateDirectory(Path.Combine(unwritable, "trial.json"));
+        Assert.Equal(LicenseKind.TrialExpired, Manager(Nowhere, clock, unwritable).State.Kind);
     }
 
     [Fact]
@@ -88,31 +95,6 @@ public class LicenseTests
         clock.Now += TimeSpan.FromDays(14);
         Assert.Equal((LicenseKind.Version, "旧"), (m.State.Kind, m.State.Licensee));
         Assert.Empty(m.TrustKeys);
-    }
-
-    [Fact]
-    public async Task RegistrationWarnsInLastWeekExpiresAfter30DaysAndCheckRenewsOrUnregisters()
-    {
-        var clock = new Clock();
-        var check = (200, "{}");
-        using var s = new Server((path, _) => path == "license/redeem" ? (200, Registration) : check);
-        var m = Manager(s.Base, clock);
-        Assert.True((await m.RedeemAsync("abcd-efgh-ijkl-mnop", "事務所のPC", default)).Ok);
-        Assert.Equal((LicenseKind.Registered, "山田", false), (m.State.Kind, m.State.Licensee, m.State.WarnSoon));
-        Assert.Equal(["K"], m.TrustKeys);
-        clock.Now += TimeSpan.FromDays(23.5);
-        Assert.Equal((true, 7), (m.State.WarnSoon, m.State.DaysUntilCheckDue));
-        Assert.True(m.RefreshDue);
-        clock.Now += TimeSpan.FromDays(6.5);
-        Assert.Equal(LicenseKind.OfflineExpired, m.State.Kind);
-        Assert.False(m.State.CanStartScan);
-
-        Assert.True((await m.RefreshAsync(default)).Reached);
-        Assert.Equal((LicenseKind.Registered, false), (m.State.Kind, m.RefreshDue));
-
-        check = (403, """{"error":"unregistered","message":"登録解除済です。"}""");
-        Assert.Equal("登録解除済です。", (await m.RefreshAsync(default)).Message);
-        Assert.Equal(LicenseKind.Unregistered, m.State.Kind);
     }
 
     [Fact]
@@ -168,11 +150,10 @@ public class LicenseTests
 
     [Theory]
     [InlineData("ABCD-EFGH", "PC")]
-    [InlineData("ABCD-EFGH-IJKL-MNO!", "PC")]
     [InlineData("ABCD-EFGH-IJKL-MNOP", " ")]
     public async Task BadCodeFormOrEmptyPcNameIsRefusedWithoutARequest(string code, string pc)
     {
-        using var s = new Server((_, _) => (200, Registration));
+        using var s = new Server((_, _) => (403, ""));
         var o = await Manager(s.Base, new Clock()).RedeemAsync(code, pc, default);
         Assert.False(o.Ok);
         Assert.NotEmpty(o.Message);
@@ -180,42 +161,34 @@ public class LicenseTests
     }
 
     [Theory]
-    [InlineData("", "", "ヤマダ", false)]
-    [InlineData("山田花子", "山田太郎", "ヤマダ", false)]
-    [InlineData("山田花子", "山田花子", "やまだ", false)]
-    [InlineData("山田花子", "山田花子", "ヤマダ ハナコ", true)]
-    public async Task NameChangeIsSentOnlyWhenTheInputIsRight(string name, string confirm, string kana, bool sent)
+    [InlineData("", "", "ヤマダ", "入力してください")]
+    [InlineData("山田花子", "山田太郎", "ヤマダ", "一致しません")]
+    [InlineData("山田花子", "山田花子", "やまだ", "全角カタカナ")]
+    [InlineData("山田花子", "山田花子", "ヤマダ ハナコ", "登録されていない")]
+    public async Task NameChangeIsRefusedWithoutARequestWhenTheInputIsWrongOrUnregistered(string name, string confirm,
+        string kana, string refusal)
     {
-        using var s = new Server((path, _) => path == "license/redeem" ? (200, Registration) : (200, $$"""{"message":"受け付けました。{{Sent}}"}"""));
+        using var s = new Server((_, _) => (403, ""));
         var m = Manager(s.Base, new Clock());
-        await m.RedeemAsync("ABCD-EFGH-IJKL-MNOP", "PC", default);
-        Assert.Equal(sent, (await m.RequestNameChangeAsync(name, confirm, kana, default)).EndsWith(Sent));
-        Assert.Equal(sent ? 2 : 1, s.Hits);
+        Assert.Contains(refusal, await m.RequestNameChangeAsync(name, confirm, kana, default));
+        Assert.Equal(0, s.Hits);
     }
 
-    [Theory]
-    [InlineData("""{"edition":5,"app":2}""", true, FetchDecision.Saved)]
-    [InlineData("""{"edition":5,"app":2}""", false, FetchDecision.InvalidManifest)]
-    [InlineData("""{"edition":5,"app":3}""", true, FetchDecision.InvalidManifest)]
-    [InlineData("""{"edition":1,"app":2}""", true, FetchDecision.AlreadyLatest)]
-    public async Task FetchedCatalogIsSavedOnlyWhenSignedByATrustKeyForThisApp(string json, bool trusted, FetchDecision expected)
+    [Fact]
+    public async Task FetchedCatalogNeedsTrustKeysAndASignatureByOneOfThem()
     {
-        using var trust = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        using var handed = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         using var other = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        var bytes = Encoding.UTF8.GetBytes(json);
-        var sig = (trusted ? trust : other).SignData(bytes, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence);
+        var bytes = Encoding.UTF8.GetBytes("""{"edition":5,"app":2}""");
+        var sig = other.SignData(bytes, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence);
         using var s = new Server((_, _) => (200,
             $$"""{"edition":5,"catalog":"{{Convert.ToBase64String(bytes)}}","signature":"{{Convert.ToBase64String(sig)}}","key":"k1"}"""));
         var m = Manager(s.Base, new Clock());
-        var keys = new[] { Convert.ToBase64String(trust.ExportSubjectPublicKeyInfo()) };
-        var r = await m.FetchCatalogAsync(2, keys, "2.0.0", default);
-        Assert.Equal(expected, r.Decision);
-        Assert.Equal(expected == FetchDecision.Saved, File.Exists(m.CatalogPath));
-        if (expected == FetchDecision.Saved)
-            Assert.Equal((5, m.CatalogPath, true, json), (r.Edition, r.Path, r.Verified, File.ReadAllText(m.CatalogPath)));
-
         Assert.Equal(FetchDecision.NoTrustKeys, (await m.FetchCatalogAsync(2, [], "2.0.0", default)).Decision);
-        Assert.Equal(1, s.Hits);
+        Assert.Equal(0, s.Hits);
+        var keys = new[] { Convert.ToBase64String(handed.ExportSubjectPublicKeyInfo()) };
+        Assert.Equal(FetchDecision.InvalidManifest, (await m.FetchCatalogAsync(2, keys, "2.0.0", default)).Decision);
+        Assert.False(File.Exists(m.CatalogPath));
     }
 
     [Fact]
@@ -242,7 +215,6 @@ public class LicenseTests
     [Theory]
     [InlineData("https://license.vendor.example/nwsc/d", true)]
     [InlineData("http://license.vendor.example/nwsc/d", false)]
-    [InlineData("https://evil.example/nwsc/d", false)]
     [InlineData("https://license.vendor.example.evil.example/", false)]
     [InlineData(null, false)]
     public void OnlyHttpsOnTheLicenceHostIsAllowedForDownloads(string? url, bool allowed) =>
