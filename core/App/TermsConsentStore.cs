@@ -11,7 +11,8 @@ public sealed class TermsConsentStore(string directory)
 
     /// <summary>すべての保存先のデータフォルダー。</summary>
     public static string DefaultDirectory() =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Nwsc");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData,
+            Environment.SpecialFolderOption.Create), "Nwsc");
 
     public string? ReadVersion()
     {

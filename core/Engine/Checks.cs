@@ -116,7 +116,7 @@ public sealed partial class ScanService
     [GeneratedRegex("type\\s*=\\s*[\"']?password", RegexOptions.IgnoreCase)]
     private static partial Regex PasswordInput();
 
-    /// <summary>445 番が開いた機器に、パスワードなしで読める共有フォルダがないかを見る。</summary>
+    /// <summary>445 番が開いた機器に、パスワードなしで読める共有フォルダーがないかを見る。</summary>
     private async Task<CheckOutcome> SmbGuestAsync(string id, List<Host> hosts, CancellationToken ct)
     {
         var f = new List<Finding>();
@@ -127,13 +127,13 @@ public sealed partial class ScanService
             var shares = await _net.GuestSharesAsync(h.Ip, ct);
             raw[h.Ip] = shares is null ? "ゲスト不可" : string.Join(",", shares);
             if (shares is { Count: > 0 })
-                f.Add(new Finding(h.Ip, $"パスワードなしで読める共有フォルダがあります: {string.Join("、", shares)}"));
+                f.Add(new Finding(h.Ip, $"パスワードなしで読める共有フォルダーがあります: {string.Join("、", shares)}"));
         }
         if (f.Count > 0)
-            return Outcome(id, Signal.Danger, $"パスワードなしで読める共有フォルダが {f.Count} 台にあります", f, raw);
+            return Outcome(id, Signal.Danger, $"パスワードなしで読める共有フォルダーが {f.Count} 台にあります", f, raw);
         return Outcome(id, Signal.Safe, targets.Count == 0
-            ? "共有フォルダを公開している機器はありませんでした"
-            : "パスワードなしで読める共有フォルダはありませんでした", [], raw);
+            ? "共有フォルダーを公開している機器はありませんでした"
+            : "パスワードなしで読める共有フォルダーはありませんでした", [], raw);
     }
 
     private static Dictionary<string, string> Raw(params (string Key, string? Value)[] pairs) =>

@@ -22,7 +22,7 @@ public interface INetwork
     /// <summary>HTTP GET。user があれば Basic 認証を付ける。つながらなければ null。</summary>
     Task<HttpAnswer?> GetAsync(Uri url, string? user, string? password, CancellationToken ct);
 
-    /// <summary>パスワードなし（匿名・ゲスト）で開ける共有フォルダ。ログインできなければ null。</summary>
+    /// <summary>パスワードなし（匿名・ゲスト）で開ける共有フォルダー。ログインできなければ null。</summary>
     Task<IReadOnlyList<string>?> GuestSharesAsync(string ip, CancellationToken ct);
 }
 

@@ -3,7 +3,6 @@
 // Settings (environment variables or config keys): NWSC_STUB_TERMS (current terms version, default
 // 2026-08-01), NWSC_STUB_LATEST (latest app version, default 2.1.0), NWSC_STUB_MINIMUM (oldest usable
 // app version, default 2.0.0).
-using System.Collections.Concurrent;
 using System.Net.Sockets;
 using System.Text.Json;
 
@@ -13,10 +12,9 @@ var config = app.Configuration;
 var terms = config["NWSC_STUB_TERMS"] ?? "2026-08-01";
 var latest = Version.Parse(config["NWSC_STUB_LATEST"] ?? "2.1.0");
 var minimum = Version.Parse(config["NWSC_STUB_MINIMUM"] ?? "2.0.0");
-var consents = new ConcurrentDictionary<string, string>();
 
-IResult Refuse(string message, int status = 403) =>
-    Results.Json(new { error = "refused", message }, statusCode: status);
+IResult Refuse(string message) =>
+    Results.Json(new { error = "refused", message }, statusCode: 403);
 
 app.MapGet("/terms", () => Results.Json(new { version = terms }));
 
@@ -28,7 +26,6 @@ app.MapPost("/terms/consent", (JsonElement body) =>
         return Results.BadRequest();
     if (version != terms)
         return Results.Json(new { version = terms }, statusCode: 409);
-    consents[device] = version;
     return Results.Json(new { status = "ok" });
 });
 

@@ -10,8 +10,7 @@ public sealed class ReminderStore(string directory)
 
     private readonly string _path = Path.Combine(directory, "reminder.json");
 
-    public static string DefaultDirectory() =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Nwsc");
+    public static string DefaultDirectory() => TermsConsentStore.DefaultDirectory();
 
     /// <summary>チェックが最後まで終わった時刻を記録する。</summary>
     public void RecordScan(DateTimeOffset at) => Save(Load() with { LastScan = at });
