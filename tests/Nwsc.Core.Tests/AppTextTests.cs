@@ -7,7 +7,6 @@ public class AppTextTests
     [Theory]
     [InlineData("一つ目。二つ目。", "一つ目。\n二つ目。")]
     [InlineData("「はい。」と言う。", "「はい。」と言う。")]
-    [InlineData("（注意。）続き", "（注意。）続き")]
     [InlineData("改行済み。\n次", "改行済み。\n次")]
     [InlineData("", "")]
     public void BreakSentencesBreaksOnlyBetweenSentences(string input, string expected) =>

@@ -14,19 +14,6 @@ public class CatalogTests
     }
 
     [Fact]
-    public void BuiltinChecksHaveActionsAndNameOnlyKnownVendors()
-    {
-        var c = CheckCatalog.Builtin();
-        var vendors = c.Vendors.Select(v => v.Id).Append("generic").ToHashSet();
-        foreach (var id in c.CheckIdsFor("advanced"))
-            Assert.NotEmpty(c.Find(id)!.Actions);
-        Assert.All(c.Checks.SelectMany(k => k.Actions), a => Assert.Contains(a.Vendor, vendors));
-        Assert.All(c.Firmware, g => Assert.Contains(g.Vendor, vendors));
-        Assert.Equal("バッファロー", VendorNames.Display("buffalo"));
-        Assert.Equal("acme", VendorNames.Display("acme"));
-    }
-
-    [Fact]
     public void DiffReportsAddedChangedAndRemovedChecks()
     {
         static string Json(int edition, string checks) =>

@@ -73,21 +73,6 @@ public class ScanTests
             new Sink<string>(), new Sink<ScanStep>(), new CancellationToken(true)));
     }
 
-    [Fact]
-    public async Task DemoNetworkScanYieldsFindings()
-    {
-        Assert.True(DemoNetwork.IsEnabled(n => n == "NWSC_DEMO_NETWORK" ? "1" : null));
-        var scan = new ScanService(new DemoNetwork(), null);
-        var catalog = CheckCatalog.Parse(CatalogJson);
-        var r = await scan.RunAsync(scan.ListAdapters()[0], All, catalog, [], true,
-            new Sink<string>(), new Sink<ScanStep>(), CancellationToken.None);
-        Signal Get(string id) => r.Checks.Single(c => c.Id == id).Signal;
-        Assert.Equal((Signal.Caution, Signal.Danger, Signal.Danger, Signal.Unknown),
-            (Get("upnp"), Get("telnet"), Get("smb-guest"), Get("ipv6-exposure")));
-        Assert.Contains(r.Devices, d => d.Kind == "nas");
-        Assert.Contains(ReportView.From(r, catalog, []).Inventory, row => row.Worst == Signal.Danger);
-    }
-
     [Theory]
     [InlineData(true, new[] { "upnp", "ipv6-exposure", "telnet" })]
     [InlineData(false, new[] { "upnp", "telnet" })]

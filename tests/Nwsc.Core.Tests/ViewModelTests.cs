@@ -2,6 +2,7 @@ using Nwsc.App.ViewModels;
 using Nwsc.Core.App;
 using Nwsc.Core.Engine;
 using Nwsc.Core.License;
+using Nwsc.Core.Report;
 
 namespace Nwsc.Core.Tests;
 
@@ -16,11 +17,14 @@ public class ViewModelTests
     [Fact]
     public async Task DemoScanReachesResultAndSavesReport()
     {
+        Assert.True(DemoNetwork.IsEnabled(n => n == "NWSC_DEMO_NETWORK" ? "1" : null));
         var vm = new MainViewModel(null);
         vm.Next();
         vm.SelectedAdapter = vm.Scan.ListAdapters()[0];
         vm.Next();
         Assert.Equal(WizardStep.Select, vm.Flow.Current);
+        (vm.SelectedSet, vm.ActiveConsent) = ("advanced", true);
+        vm.AgreeIpv6();
         vm.Next();
         await vm.RunScanAsync(new Progress<string>(), new Progress<ScanStep>());
         Assert.Null(vm.ScanError);
@@ -28,6 +32,10 @@ public class ViewModelTests
         Assert.Equal(WizardStep.Result, vm.Flow.Current);
         Assert.NotNull(vm.View);
         Assert.True(vm.View!.Summary.Danger > 0);
+        Signal Get(string id) => vm.View.Checks.Single(c => c.Id == id).Signal;
+        Assert.Equal((Signal.Caution, Signal.Danger, Signal.Danger, Signal.Unknown),
+            (Get("upnp"), Get("telnet"), Get("smb-guest"), Get("ipv6-exposure")));
+        Assert.Contains(vm.View.Inventory, row => row is { CategoryName: "NAS", Worst: Signal.Danger });
         var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".txt");
         vm.SaveReport(path, false);
         Assert.Contains("telnet", File.ReadAllText(path), StringComparison.OrdinalIgnoreCase);
