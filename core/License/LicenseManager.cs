@@ -259,8 +259,15 @@ public sealed class LicenseManager
     {
         if (File.Exists(Path.Combine(_dir, "trial.json")))
             return Read<Trial>("trial.json")?.Start is { } start && start <= now ? start : DateTimeOffset.MinValue;
-        try { Write("trial.json", new Trial(now)); } catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return DateTimeOffset.MinValue; }
-        return now;
+        try
+        {
+            Write("trial.json", new Trial(now));
+            return now;
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        {
+            return DateTimeOffset.MinValue;
+        }
     }
 
     private T? Read<T>(string name) where T : class
