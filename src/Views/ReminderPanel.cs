@@ -25,6 +25,7 @@ internal sealed class ReminderPanel : ContentControl
     internal const string OffHint = "オンにすると、この PC のタスクスケジューラーに、1日1回の予定を登録します。";
     internal const string OnHint = "この PC のタスクスケジューラーに、1日1回の予定を登録しています。nwsc.exe を削除する前にオフにしてください。";
     internal const string RegisterFailed = "タスクスケジューラーに予定を登録できませんでした。お知らせはオフのままです。";
+    internal const string DaysFailed = "日数を保存できませんでした。";
 
     private readonly ReminderSync _sync;
     private readonly CheckBox _switch;
@@ -72,9 +73,19 @@ internal sealed class ReminderPanel : ContentControl
         ((ToggleButton)_switch).Unchecked += (_, _) => { if (!_applying) { ToggleAsync(false); } };
         _days.SelectionChanged += (_, _) =>
         {
-            if (_days.SelectedItem is ComboBoxItem { Tag: int d })
+            if (!_applying && _days.SelectedItem is ComboBoxItem { Tag: int d })
             {
-                try { _sync.SetDays(d); } catch (Exception) { }
+                _error.Visibility = Visibility.Collapsed;
+                try { _sync.SetDays(d); }
+                catch (Exception)
+                {
+                    // As with the switch, the box goes back to the stored count and the failure is shown.
+                    _applying = true;
+                    _days.SelectedIndex = Math.Max(0, ReminderSettings.DayChoices.ToList().IndexOf(_sync.Current.Days));
+                    _applying = false;
+                    _error.Text = DaysFailed;
+                    _error.Visibility = Visibility.Visible;
+                }
             }
         };
 
@@ -118,7 +129,7 @@ internal sealed class ReminderPanel : ContentControl
             await Task.Run(() => ToastNotifier.Uninstall());
         }
 
-        if (on && !ok) { _error.Visibility = Visibility.Visible; }
+        if (on && !ok) { _error.Text = RegisterFailed; _error.Visibility = Visibility.Visible; }
         // The switch shows the state the sync reports, not the one requested, so the display
         // follows the stored setting even after a failure.
         bool nowOn = _sync.Current.Enabled;

@@ -51,9 +51,10 @@ public partial class TargetPage : UserControl
         // ネットワーク切替後は、古い選択候補を現在値にコピーしない。現在の妥当な候補だけを採る。
         if (_vm.SelectedAdapter == null || !adapters.Contains(_vm.SelectedAdapter))
         {
-            // Prefers the first adapter with a gateway; adapters is non-empty here, so adapters[0]
-            // exists.
-            _vm.SelectedAdapter = adapters.FirstOrDefault(a => !string.IsNullOrEmpty(a.Gateway)) ?? adapters[0];
+            // Prefers the chosen adapter as it is listed now, then the first adapter with a gateway;
+            // adapters is non-empty here, so adapters[0] exists.
+            _vm.SelectedAdapter = adapters.FirstOrDefault(a => a.Name == _vm.SelectedAdapter?.Name)
+                ?? adapters.FirstOrDefault(a => !string.IsNullOrEmpty(a.Gateway)) ?? adapters[0];
         }
         // Rows are matched by Name, so the selection is found even if SelectedAdapter is not the
         // same instance as a list entry.
