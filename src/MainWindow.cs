@@ -17,20 +17,20 @@ public partial class MainWindow : System.Windows.Window {
     /// <summary>
     /// Null until the first Refresh, so the first call always builds a page.
     /// </summary>
-    private System.Nullable<Nwsc.Core.App.WizardStep> _shown;
+    private WizardStep? _shown;
 
     private readonly List<Border> _chips = new List<Border>();
 
     // ステップ楕円の表示名
-    private static readonly (Nwsc.Core.App.WizardStep Step, string Label)[] StepLabels
-        = new (Nwsc.Core.App.WizardStep Step, string Label)[] {
-            (Nwsc.Core.App.WizardStep.Welcome, "ようこそ"),
-            (Nwsc.Core.App.WizardStep.Target, "対象確認"),
-            (Nwsc.Core.App.WizardStep.Select, "項目選択"),
-            (Nwsc.Core.App.WizardStep.Run, "実行"),
-            (Nwsc.Core.App.WizardStep.Result, "結果"),
-            (Nwsc.Core.App.WizardStep.Guide, "対処方法"),
-            (Nwsc.Core.App.WizardStep.Save, "保存"),
+    private static readonly (WizardStep Step, string Label)[] StepLabels
+        = new (WizardStep Step, string Label)[] {
+            (WizardStep.Welcome, "ようこそ"),
+            (WizardStep.Target, "対象確認"),
+            (WizardStep.Select, "項目選択"),
+            (WizardStep.Run, "実行"),
+            (WizardStep.Result, "結果"),
+            (WizardStep.Guide, "対処方法"),
+            (WizardStep.Save, "保存"),
         };
     private static readonly Brush CurrentBg = Brushes.White;
     /// <summary>
@@ -128,7 +128,7 @@ public partial class MainWindow : System.Windows.Window {
         // The bar is shown only for a notice whose URL passes IsAllowedAppUrl.
         if (n is null || !LicenseApiClient.IsAllowedAppUrl(n.Url)) {
             UpdateBar.Visibility = Visibility.Collapsed;
-            ((Decorator)UpdateBar).Child = null;
+            UpdateBar.Child = null;
             return;
         }
 
@@ -189,7 +189,7 @@ public partial class MainWindow : System.Windows.Window {
             Foreground = n.Required ? Views.Ui.Hex("#6B4E00") : Views.Ui.Dark,
         });
 
-        ((Decorator)UpdateBar).Child = dock;
+        UpdateBar.Child = dock;
         UpdateBar.Background = n.Required ? Views.Ui.Hex("#FFF8E1") : Brushes.White;
         UpdateBar.BorderBrush = n.Required ? Views.Ui.Hex("#D9A400") : (Brush)FindResource("Brush.Accent");
         UpdateBar.Visibility = Visibility.Visible;
@@ -211,7 +211,7 @@ public partial class MainWindow : System.Windows.Window {
     }
 
     /// <summary>現在位置の楕円だけ濃緑文字 + 白地 + 影。済んだステップには ✓ を付ける。</summary>
-    private void HighlightStep(Nwsc.Core.App.WizardStep step) {
+    private void HighlightStep(WizardStep step) {
         for (var i = 0; i < StepLabels.Length; i++) {
             var isCurrent = StepLabels[i].Step == step;
             // This assumes StepLabels follows the numeric order of WizardStep. Example: if the
@@ -264,12 +264,12 @@ public partial class MainWindow : System.Windows.Window {
 
     private void OnNext(object sender, RoutedEventArgs e) {
         // On the last step, Next ends the app instead of advancing.
-        if (_vm.Flow.Current == Nwsc.Core.App.WizardStep.Save) {
+        if (_vm.Flow.Current == WizardStep.Save) {
             Application.Current.Shutdown();
             return;
         }
 
-        if (_vm.Flow.Current == Nwsc.Core.App.WizardStep.Select && _vm.CanGoNext && _vm.NeedsIpv6Consent) {
+        if (_vm.Flow.Current == WizardStep.Select && _vm.CanGoNext && _vm.NeedsIpv6Consent) {
             var consent = new Views.Ipv6ConsentWindow(_vm.Probe) { Owner = this };
             consent.ShowDialog();
             // False still advances, just without agreeing to IPv6.
@@ -288,7 +288,7 @@ public partial class MainWindow : System.Windows.Window {
         var step = _vm.Flow.Current;
         if (_shown != step) {
             // 実行画面を離れるとき、スキャン状態をリセットする
-            if (_shown == Nwsc.Core.App.WizardStep.Run)
+            if (_shown == WizardStep.Run)
                 _vm.ResetScan();
             StepHost.Content = CreatePage(step);
             _shown = step;
@@ -298,21 +298,21 @@ public partial class MainWindow : System.Windows.Window {
         RefreshHeader();
 
         BackButton.IsEnabled = _vm.Flow.CanBack;
-        var isLast = step == Nwsc.Core.App.WizardStep.Save;
+        var isLast = step == WizardStep.Save;
         NextButton.Content = isLast ? "終了" : "次へ";
         // On the last step the button stays enabled regardless of CanGoNext.
         NextButton.IsEnabled = isLast || _vm.CanGoNext;
     }
 
     // ステップ→ページ対応
-    private UserControl CreatePage(Nwsc.Core.App.WizardStep step) {
+    private UserControl CreatePage(WizardStep step) {
         return step switch {
-            Nwsc.Core.App.WizardStep.Welcome => new WelcomePage(_vm),
-            Nwsc.Core.App.WizardStep.Target => new TargetPage(_vm),
-            Nwsc.Core.App.WizardStep.Select => new SelectPage(_vm),
-            Nwsc.Core.App.WizardStep.Run => new RunningPage(_vm),
-            Nwsc.Core.App.WizardStep.Result => new ResultPage(_vm),
-            Nwsc.Core.App.WizardStep.Guide => new GuidePage(_vm),
+            WizardStep.Welcome => new WelcomePage(_vm),
+            WizardStep.Target => new TargetPage(_vm),
+            WizardStep.Select => new SelectPage(_vm),
+            WizardStep.Run => new RunningPage(_vm),
+            WizardStep.Result => new ResultPage(_vm),
+            WizardStep.Guide => new GuidePage(_vm),
             _ => new SavePage(_vm),
         };
     }
