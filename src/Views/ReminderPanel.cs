@@ -3,7 +3,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using Nwsc.App.Notifications;
 using Nwsc.Core.App.Reminder;
@@ -69,8 +68,8 @@ internal sealed class ReminderPanel : ContentControl
         row.Children.Add(new TextBlock { Text = DaysLabel, FontSize = 15, VerticalAlignment = VerticalAlignment.Center, Foreground = Ui.Dark });
         row.Children.Add(_days);
 
-        ((ToggleButton)_switch).Checked += (_, _) => { if (!_applying) { ToggleAsync(true); } };
-        ((ToggleButton)_switch).Unchecked += (_, _) => { if (!_applying) { ToggleAsync(false); } };
+        _switch.Checked += (_, _) => { if (!_applying) { ToggleAsync(true); } };
+        _switch.Unchecked += (_, _) => { if (!_applying) { ToggleAsync(false); } };
         _days.SelectionChanged += (_, _) =>
         {
             if (!_applying && _days.SelectedItem is ComboBoxItem { Tag: int d })

@@ -91,7 +91,7 @@ public partial class SelectPage : UserControl
         // start a scan.
         void Sync()
         {
-            ((UIElement)consentPanel).Visibility = _vm.SelectedSet == "advanced" && _vm.LicenseState.CanStartScan
+            consentPanel.Visibility = _vm.SelectedSet == "advanced" && _vm.LicenseState.CanStartScan
                 ? Visibility.Visible : Visibility.Collapsed;
         }
         Sync();
@@ -119,7 +119,7 @@ public partial class SelectPage : UserControl
             // The first set lists all its checks; later ones list only new ids. Example: standard
             // {a,b}, advanced {a,b,c} gives advanced the single line c.
             IReadOnlyList<string> delta =
-                prev.Count > 0 ? selfIds.Where(id => !prev.Contains(id)).ToList() : (IReadOnlyList<string>)selfIds;
+                prev.Count > 0 ? selfIds.Where(id => !prev.Contains(id)).ToList() : selfIds;
             var fg = new StackPanel();
             var rb = new RadioButton
             {
