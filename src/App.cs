@@ -9,15 +9,15 @@ using Nwsc.App.Notifications;
 namespace Nwsc.App;
 
 /// <summary>アプリケーション起動。</summary>
-public partial class App : System.Windows.Application {
-    protected override void OnStartup(System.Windows.StartupEventArgs e) {
+public partial class App : Application {
+    protected override void OnStartup(StartupEventArgs e) {
         base.OnStartup(e);
 
         // --remind: スケジュール実行される起動経路。トーストを発火して即終了する。
         if (e.Args.Contains("--remind", System.StringComparer.OrdinalIgnoreCase)) {
             // With no window opened on this path, the app must quit only through the explicit
             // Shutdown below.
-            ShutdownMode = System.Windows.ShutdownMode.OnExplicitShutdown;
+            ShutdownMode = ShutdownMode.OnExplicitShutdown;
             try {
                 var store = new ReminderStore(ReminderStore.DefaultDirectory());
                 ReminderRunner.Run(store, new ToastNotifier(), System.DateTimeOffset.Now);
@@ -37,7 +37,7 @@ public partial class App : System.Windows.Application {
 
         // Set before any dialog so that closing the terms window, the only window at that point,
         // does not end the app on its own.
-        ShutdownMode = System.Windows.ShutdownMode.OnExplicitShutdown;
+        ShutdownMode = ShutdownMode.OnExplicitShutdown;
 
         LicenseManager? license = null;
         TermsGate? gate = null;
@@ -81,7 +81,7 @@ public partial class App : System.Windows.Application {
 
         MainWindow = window;
         // Switched only after MainWindow is assigned, so closing that window is what ends the app.
-        ShutdownMode = System.Windows.ShutdownMode.OnMainWindowClose;
+        ShutdownMode = ShutdownMode.OnMainWindowClose;
         window.Show();
     }
 }

@@ -11,7 +11,7 @@ using Nwsc.Core.License.Api;
 namespace Nwsc.App;
 
 /// <summary>メインウィンドウ（レイアウトは MainWindow.xaml）。</summary>
-public partial class MainWindow : System.Windows.Window {
+public partial class MainWindow : Window {
     private readonly MainViewModel _vm;
     private readonly TermsGate? _terms;
     /// <summary>

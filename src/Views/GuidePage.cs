@@ -8,7 +8,7 @@ using Nwsc.Core.Report;
 namespace Nwsc.App.Views;
 
 /// <summary>「対処方法」ページ（Guide ステップ）。</summary>
-public partial class GuidePage : System.Windows.Controls.UserControl {
+public partial class GuidePage : UserControl {
     public GuidePage(MainViewModel vm) {
         InitializeComponent();
 
@@ -18,7 +18,7 @@ public partial class GuidePage : System.Windows.Controls.UserControl {
             15, color: Ui.Muted));
 
         // 判定不明の項目は最後に並べる（それ以外は結果の順のまま）
-        var actionable = (vm.View?.Checks ?? System.Linq.Enumerable.Empty<CheckView>())
+        var actionable = (vm.View?.Checks ?? Enumerable.Empty<CheckView>())
             .Where(c => c.Signal is Signal.Caution or Signal.Danger or Signal.Unknown)
             .OrderBy(c => c.Signal == Signal.Unknown ? 1 : 0)
             .ToList();

@@ -72,10 +72,10 @@ public partial class ResultPage
 
             foreach (var c in rows)
             {
-                var header = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
+                var header = new StackPanel { Orientation = Orientation.Horizontal };
                 var badge = Ui.Badge(c.Signal);
                 badge.Margin = new(0, 0, 10, 0);
-                badge.VerticalAlignment = System.Windows.VerticalAlignment.Center;
+                badge.VerticalAlignment = VerticalAlignment.Center;
                 header.Children.Add(badge);
                 header.Children.Add(new TextBlock
                 {
@@ -83,9 +83,9 @@ public partial class ResultPage
                     FontSize = 16,
                     FontWeight = FontWeights.Bold,
                     Foreground = Ui.Dark,
-                    TextWrapping = System.Windows.TextWrapping.Wrap,
+                    TextWrapping = TextWrapping.Wrap,
                     MaxWidth = 640,
-                    VerticalAlignment = System.Windows.VerticalAlignment.Center,
+                    VerticalAlignment = VerticalAlignment.Center,
                 });
 
                 var body = new StackPanel { Margin = new(12, 6, 0, 6) };
@@ -157,7 +157,7 @@ public partial class ResultPage
         for (var i = 0; i < rows.Count; i++)
         {
             var r = rows[i];
-            var header = new TextBlock { TextWrapping = System.Windows.TextWrapping.Wrap, FontSize = 15, Foreground = Ui.Dark };
+            var header = new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 15, Foreground = Ui.Dark };
             if (r.Worst is { } worst)
                 header.Inlines.Add(new System.Windows.Documents.Run(Ui.SignalLabel(worst) + "　") { FontWeight = FontWeights.Bold, Foreground = Ui.SignalBrush(worst) });
             // When the name is already the category, the muted category prefix is left out so it
@@ -240,7 +240,7 @@ public partial class ResultPage
     {
         var block = new TextBlock
         {
-            TextWrapping = System.Windows.TextWrapping.Wrap,
+            TextWrapping = TextWrapping.Wrap,
             FontSize = 14,
             Foreground = Ui.Hex("#4A3A10"),
             Margin = new(0, 4, 0, 0),

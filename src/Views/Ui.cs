@@ -119,7 +119,7 @@ internal static class Ui
                 Foreground = Brushes.White,
                 FontSize = 18,
                 FontWeight = FontWeights.Bold,
-                VerticalAlignment = System.Windows.VerticalAlignment.Center,
+                VerticalAlignment = VerticalAlignment.Center,
             },
         };
         // Falls back to the dark brush when no application is running or the resource is not
@@ -154,8 +154,8 @@ internal static class Ui
     {
         var row = new StackPanel
         {
-            Orientation = System.Windows.Controls.Orientation.Horizontal,
-            HorizontalAlignment = System.Windows.HorizontalAlignment.Right,
+            Orientation = Orientation.Horizontal,
+            HorizontalAlignment = HorizontalAlignment.Right,
             Margin = new Thickness(0, 8, 0, 0),
         };
         foreach (var b in buttons)
@@ -316,7 +316,7 @@ internal static class Ui
             Background = SignalBrush(s),
             CornerRadius = new CornerRadius(6),
             Padding = new Thickness(12, 4, 12, 4),
-            HorizontalAlignment = System.Windows.HorizontalAlignment.Left,
+            HorizontalAlignment = HorizontalAlignment.Left,
             Child = Text(SignalLabel(s), 14, true, Brushes.White, new Thickness(0)),
         };
     }
