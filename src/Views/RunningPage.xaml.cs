@@ -55,7 +55,7 @@ public partial class RunningPage : UserControl
     private readonly Border _listCard;
     private readonly TextBlock _note;
 
-    private readonly List<(string Id, string Title, TextBlock State, TextBlock Title2)> _rows = [];
+    private readonly List<(string Id, string Title, TextBlock State, TextBlock TitleText)> _rows = [];
 
     // 残り時間の目安だけに使う。約1秒毎に再描画する。
     private readonly Stopwatch _clock = new();

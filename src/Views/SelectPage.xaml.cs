@@ -120,7 +120,7 @@ public partial class SelectPage : UserControl
             // {a,b}, advanced {a,b,c} gives advanced the single line c.
             IReadOnlyList<string> delta =
                 prev.Count > 0 ? selfIds.Where(id => !prev.Contains(id)).ToList() : selfIds;
-            var fg = new StackPanel();
+            var body = new StackPanel();
             var rb = new RadioButton
             {
                 GroupName = "set",
@@ -130,32 +130,32 @@ public partial class SelectPage : UserControl
                 IsChecked = key == _vm.SelectedSet,
                 IsEnabled = allowed,
             };
-            fg.Children.Add(rb);
-            fg.Children.Add(new TextBlock
+            body.Children.Add(rb);
+            body.Children.Add(new TextBlock
             {
                 Text = Blurb(key), FontSize = 15, Foreground = Ui.Muted,
                 TextWrapping = TextWrapping.Wrap, Margin = new Thickness(24, 2, 0, 6),
             });
             if (!allowed)
             {
-                fg.Children.Add(Ui.Text("現在のライセンスでは選べません", 14, true, Brushes.Firebrick, new Thickness(24, 0, 0, 8)));
+                body.Children.Add(Ui.Text("現在のライセンスでは選べません", 14, true, Brushes.Firebrick, new Thickness(24, 0, 0, 8)));
             }
             if (prev.Count > 0)
             {
-                fg.Children.Add(Ui.Text(prevLabel + "の全項目に加えて：", 15, true, null, new Thickness(0, 0, 0, 4)));
+                body.Children.Add(Ui.Text(prevLabel + "の全項目に加えて：", 15, true, null, new Thickness(0, 0, 0, 4)));
             }
-            fg.Children.Add(Ui.LinedList(
+            body.Children.Add(Ui.LinedList(
                 delta.Select(id => _vm.Catalog.Checks.FirstOrDefault(c => c.Id == id)?.Title ?? id),
                 14));
             if (key == "advanced")
             {
-                fg.Children.Add(Ui.Text(
+                body.Children.Add(Ui.Text(
                     "※ 同意のうえで行う能動検査を含みます。（初期ID・パスワードでのログイン試行など）",
                     14, false, Ui.Muted, new Thickness(0, 6, 0, 0)));
             }
             var card = new Border
             {
-                Child = fg,
+                Child = body,
                 Padding = new Thickness(16, 12, 16, 12),
                 BorderThickness = new Thickness(2),
                 BorderBrush = Idle,
