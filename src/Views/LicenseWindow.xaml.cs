@@ -1,4 +1,3 @@
-using LicenseManager = Nwsc.Core.License.LicenseManager;
 using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
