@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using Nwsc.App.ViewModels;
-using Nwsc.Core.App.Reminder;
 using Nwsc.Core.Report;
 
 namespace Nwsc.App.Views;

@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using Nwsc.App.ViewModels;
-using Nwsc.Core.Catalog;
 
 namespace Nwsc.App.Views;
 

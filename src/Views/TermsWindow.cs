@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using Nwsc.Core.App;
-using Nwsc.Core.License.Api;
 
 namespace Nwsc.App.Views;
 
